@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+
+namespace DalroMex
+{
+    public static class CTraceStream
+    {
+        #region Init
+        static void vInit()
+        {
+            try
+            {
+                if (aStreamNames != null)
+                    return;
+                aStreamNames = new Dictionary<TraceStream, string>();
+                aStreamNames.Add(TraceStream.ExceptionInstance, @"ExceptionInstance.{0}");
+                aStreamNames.Add(TraceStream.ExceptionInstanceMiniDump, @"ExceptionInstance.{0}.MiniDump");
+            }
+            catch (Exception ex)
+            {
+                CTrace.vLogException(ex);
+            }
+        }
+        #endregion
+        public enum TraceStream
+        {
+            ExceptionInstance,
+            ExceptionInstanceMiniDump
+        }
+        public static string strStreamName(TraceStream s, object[] a)
+        {
+            try
+            {
+                vInit();
+                if (aStreamNames.ContainsKey(s))
+                {
+                    return string.Format(aStreamNames[s], a);
+                }
+            }
+            catch (Exception ex)
+            {
+                CTrace.vLogException(ex);
+            }
+            return null;
+        }
+        static Dictionary<TraceStream, string> aStreamNames = null;
+    }
+}

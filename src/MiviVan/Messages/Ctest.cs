@@ -1,0 +1,10 @@
+namespace MiviVan.Messages
+{
+    public class CTest
+    {
+        public string strTest()
+        {
+            return "Test";
+        }
+    }
+}
