@@ -27,7 +27,7 @@ namespace DalroMex
             ExceptionInstance,
             ExceptionInstanceMiniDump
         }
-        public static string strStreamName(TraceStream s, object[] a)
+        public static string strStreamName(TraceStream s, params object[] a)
         {
             try
             {
