@@ -43,7 +43,7 @@ namespace MiviVan.Agents
         }
 
 
-        private Guid Start()
+        public Guid Start()
         {
             try
             {

@@ -46,6 +46,7 @@ namespace MiviVan.Messages
             CompletedIncomplete =5
         };
 
+        [Serializable]
         public class fscTransferFile : FileSystemCommand
         {
             public string strLocalFilePath = null;

@@ -58,6 +58,8 @@ namespace MiviVan.Messages
                     return (((CMsgMousePosition)this).ToByteArray());
                 case MessageType.MouseDetails:
                     return (((CMsgMouseDetails)this).ToByteArray());
+                case MessageType.FileSystem:
+                    return (((CMsgFileSystem)this).ToByteArray());
                 case MessageType.FileTransferExpress:
                     return (((CMsgFileTransferExpress)this).ToByteArray());
                 case MessageType.Rdp:
@@ -162,6 +164,9 @@ namespace MiviVan.Messages
                             break;
                         case MessageType.MouseDetails:
                             obj = CMsgMouseDetails.CreateFromByteArray(ab, ref iObjPos);
+                            break;
+                        case MessageType.FileSystem:
+                            obj = CMsgFileSystem.CreateFromByteArray(ab, ref iObjPos);
                             break;
                         case MessageType.FileTransferExpress:
                             obj = CMsgFileTransferExpress.CreateFromByteArray(ab, ref iObjPos);
