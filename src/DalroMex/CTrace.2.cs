@@ -198,7 +198,7 @@ namespace DalroMex
 
                 try
                 {
-                    Regex rx = new Regex(@"at (?<namespace>.*)\.(?<class>.*)\.(?<method>.*(.*)) in (?<file>.*):line (?<line>\d*)");
+                    Regex rx = new Regex(@"at (?<namespace>.*)\.(?<class>.*)\.(?<method>.*(.*)) in (?<file>.*):(line )?(?<line>\d*)");
                     Match m = rx.Match(objException.StackTrace);
 
                     if (m.Success)
