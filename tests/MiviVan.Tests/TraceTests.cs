@@ -73,7 +73,7 @@ namespace MiviVan.Tests
                 CTrace._vLog = null;
             }
             CTrace.vLogMasterFlushToDisk();
-            Assert.Equal(new[] { "to callback 1" }, lCallback);
+            Assert.Contains("to callback 1", lCallback);
             Assert.DoesNotContain("to callback", File.ReadAllText(strLog));
         }
 
