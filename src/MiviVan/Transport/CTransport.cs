@@ -378,12 +378,19 @@ namespace MiviVan.Transport
             {
                 int iWaitBeforeReconnectMs = 1000;
                 // Exits only on Shutdown, when bShutdown is set and evtShutdown is signalled, or
-                // on a bConnected success.
+                // on a bConnected success. Each try dials with a new TcpClient, since the dropped
+                // one is closed, and a success starts reading again.
                 while (!bShutdown && !bConnected)
                 {
                     try
                     {
+                        objTcpClient = epLocal == null ? new TcpClient() : new TcpClient(epLocal);
+                        objTcpClient.Client.NoDelay = true;
                         objTcpClient.Connect(_epRemote);
+                        sktControl = objTcpClient.Client;
+                        abRecvPartial = new byte[0];
+                        objNetworkStream = objTcpClient.GetStream();
+                        objNetworkStream.BeginRead(abRecvBuffer, 0, abRecvBuffer.Length, ReadCallback, abRecvBuffer);
                     }
                     catch (SocketException e)
                     {
@@ -449,10 +456,11 @@ namespace MiviVan.Transport
 
                 if (sktControl != null)
                 {
-                    // Disconnect comes before Shutdown. Any exception skips the nulling of
-                    // sktControl and is logged only.
-                    sktControl.Disconnect(false);
+                    // Shutdown comes before Disconnect, so the other side sees the close even
+                    // while a read is pending. Any exception skips the nulling of sktControl and
+                    // is logged only.
                     sktControl.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                    sktControl.Disconnect(false);
                     sktControl = null;
                 }
 
@@ -498,8 +506,8 @@ namespace MiviVan.Transport
 
 
         /// <summary>
-        /// Blocks until one client connects. The listener is neither kept nor stopped, so it serves
-        /// a single accept.
+        /// Blocks until one client connects. The listener is stopped after that single accept, so
+        /// the port can be listened on again.
         /// </summary>
         public static CTransport Listen(IPAddress ipLocal, int iLocalPort, ___RecvMsg OnReceiveMsg = null, Disconnected OnDisconnect = null)
         {
@@ -518,6 +526,7 @@ namespace MiviVan.Transport
                 TcpListener ttt = new TcpListener(ipLocal, iLocalPort);
                 ttt.Start();
                 o.objTcpClient = ttt.AcceptTcpClient();
+                ttt.Stop();
 
                 // Set after accept, so the receive buffer below is sized to 3 MB.
                 o.objTcpClient.ReceiveBufferSize = 3 * 1024 * 1024;
@@ -528,6 +537,7 @@ namespace MiviVan.Transport
                 o.abRecvBuffer = new byte[o.objTcpClient.ReceiveBufferSize];
                 o.objNetworkStream = o.objTcpClient.GetStream();
                 o.objNetworkStream.BeginRead(o.abRecvBuffer, 0, o.abRecvBuffer.Length, o.ReadCallback, o.abRecvBuffer);
+                o.bDisconnected = false;
 
             }
             catch (Exception e)
@@ -562,13 +572,12 @@ namespace MiviVan.Transport
 
                 int iBytesRead = objNetworkStream.EndRead(result);
                 iRecv++;
-                // Zero bytes means the peer closed. Processing still goes on and a new read is
-                // issued, so the close can be seen again on the next callback.
+                // Zero bytes means the peer closed. No new read is issued.
                 if (iBytesRead == 0)
                 {
                     CTrace.vLog("Stream length 0");
-                    if (OnDisconnect != null)
-                        OnDisconnect(this, strName);
+                    vLinkDropped();
+                    return;
                 }
 
                 ab = result.AsyncState as byte[];
@@ -596,7 +605,19 @@ namespace MiviVan.Transport
             catch (Exception e)
             {
                 CTrace.vLogException(e);
+                vLinkDropped();
             }
+        }
+
+        /// <summary>
+        /// Reading has ended. This end is closed too, so bConnected turns false and, unless the
+        /// drop is already known, raises OnDisconnect once.
+        /// </summary>
+        private void vLinkDropped()
+        {
+            objTcpClient.Close();
+            if (!bConnected)
+                CTrace.vLog("Link dropped: " + strName);
         }
     }
 }
