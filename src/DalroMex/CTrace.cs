@@ -256,7 +256,7 @@ namespace DalroMex
         // methods.
         vCaller(ref strFunction, ref strModule);
 
-        if ( CTraceFilter.bCaptureFilterIncludes(strFunction, strModule, eType.Exception) == false )
+        if ( CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, eType.Exception) == false )
           return;
 
         vLog("Exception: [" + objException.GetHashCode() + "]  Function: " + strFunction + " Assembly: " + strModule + " Type: " + objException.GetType() + " Message: " + objException.Message);
@@ -399,9 +399,6 @@ namespace DalroMex
         // Thread hash code, not ManagedThreadId. It is only used as a tag in the output line.
         int iThread = System.Threading.Thread.CurrentThread.GetHashCode();
 
-        if ( CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, iType) == false )
-          return;
-
         if ( strFunction == null )
         {
           // Find out who our caller is.
@@ -433,6 +430,10 @@ namespace DalroMex
 
         }
 
+
+        // The filter is asked once the caller's module and function are known.
+        if ( CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, iType) == false )
+          return;
 
         // vLogPerDllInstance is only called with this lock held, because dInstances and its lists
         // are not thread-safe.
@@ -497,10 +498,6 @@ namespace DalroMex
         if ( bLogging == false )
           return;
 
-        // A filtered-out entry never reaches memory, so it cannot appear in any later flush.
-        if ( CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, iType) == false )
-          return;
-
         if ( strFunction == null )
         {
           // Find out who our caller is.
@@ -529,6 +526,11 @@ namespace DalroMex
 
         }
 
+
+        // A filtered-out entry never reaches memory, so it cannot appear in any later flush. The
+        // filter is asked once the caller's module and function are known.
+        if ( CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, iType) == false )
+          return;
 
         lock ( objLock )
         {
@@ -919,7 +921,12 @@ namespace DalroMex
             {
               // When realtime logging, then we only have one log file, thus the environment details will never change, thus this is a waste of
               // time (particularly when trying to run the logging framework at the trace level).
+              // Entries already buffered are held back, so the new file starts with the environment.
+              ArrayList arylBuffered = dInstances.ContainsKey(ulModule) ? new ArrayList(dInstances[ulModule]) : new ArrayList();
+              dInstances.Remove(ulModule);
               vLogEnvironment();
+              foreach ( CLogEntry objLogEntry in arylBuffered )
+                vLogPerDllInstance(objLogEntry);
             }
 
             if ( dInstances.ContainsKey(ulModule) )
@@ -1198,6 +1205,7 @@ namespace DalroMex
         // A blank domain gives a trailing dot, as in "HOST.".
         string strHostFQDN = strHost + "." + strDomain;
         vLog("()                 Host FQDN: " + strHostFQDN);
+        vLogMachineJoinDetails();
 
         vLog("()        User's Domain Name: " + Environment.UserDomainName);
         vLog("()               User's Name: " + Environment.UserName);

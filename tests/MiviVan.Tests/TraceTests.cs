@@ -54,7 +54,7 @@ namespace MiviVan.Tests
             string strLog = CTrace.strLogFName;
             Assert.Equal(strLog, strRolledTo);
             Assert.StartsWith(CGlobal.strPath("Log"), strLog);
-            Assert.Contains("Location: ", File.ReadAllText(strLog));
+            Assert.Contains("Location: ", File.ReadLines(strLog).First());
             Assert.Contains("ModA FuncA() master line", File.ReadAllText(strLog));
             Assert.Contains(lOffsets(strLog, "FailedTo"), o => strLineAt(strLog, o).EndsWith("LogWritesANewFileWithTheEnvironmentAndIndexStreams() Failed to open x.txt"));
             Assert.Contains(lOffsets(strLog, "Exception"), o => strLineAt(strLog, o).Contains("Exception seen at level 0"));
