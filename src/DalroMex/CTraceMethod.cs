@@ -1324,9 +1324,11 @@ namespace DalroMex
         /// <summary>
         /// Describes an object as length-prefixed tokens: its type name and GUID, its hash code,
         /// its ToString text, then each public field and property. Value types stop after ToString.
-        /// A null object throws on GetType, and the catch returns "".
+        /// A null object throws on GetType, and the catch returns "". Members are walked down to
+        /// iMaxLevel only, since they can lead back to their owner without end (a Type's
+        /// UnderlyingSystemType is the Type itself).
         /// </summary>
-        private static String strStringifyObject(Object o)
+        private static String strStringifyObject(Object o, int iLevel = 0, int iMaxLevel = 2)
         {
             string sb = "";
 
@@ -1381,6 +1383,7 @@ namespace DalroMex
 
                 if (tType.IsPrimitive) return sb;
                 if (tType.IsValueType) return sb;
+                if (iLevel >= iMaxLevel) return sb;
 
 
                 FieldInfo[] oFields = tType.GetFields();
@@ -1419,7 +1422,7 @@ namespace DalroMex
 
                             Object oField = f.GetValue(o);
 
-                            PushValue(oField, ref f1);
+                            PushValue(oField, ref f1, iLevel + 1);
 
                         }
                         catch (Exception ex)
@@ -1497,7 +1500,7 @@ namespace DalroMex
                         // the failure, and the index parameters are still listed below.
                         Object oValue = pProperty.GetValue(o, null);
 
-                        PushValue(oValue, ref p1);
+                        PushValue(oValue, ref p1, iLevel + 1);
 
                     }
                     catch (Exception ex)
@@ -1623,7 +1626,7 @@ namespace DalroMex
         /// enums and numbers, nested struct fields, collections, or a full object walk for classes.
         /// Failures are appended as "[Exception][len][message]".
         /// </summary>
-        private static void PushValue(Object oValue, ref string strObject)
+        private static void PushValue(Object oValue, ref string strObject, int iLevel = 0)
         {
             try
             {
@@ -1732,7 +1735,7 @@ namespace DalroMex
                         {
                             object o = fi.GetValue(oValue);
 
-                            PushValue(o, ref sb);
+                            PushValue(o, ref sb, iLevel);
 
 
 
@@ -1788,7 +1791,7 @@ namespace DalroMex
 
                             // Each element is stringified in full, so large collections produce
                             // long rows.
-                            PushString(strStringifyObject(os), ref s);
+                            PushString(strStringifyObject(os, iLevel), ref s);
 
                         }
 
@@ -1836,7 +1839,7 @@ namespace DalroMex
                             l++;
 
 
-                            PushString(strStringifyObject(os), ref s);
+                            PushString(strStringifyObject(os, iLevel), ref s);
                         }
 
 
@@ -1868,7 +1871,7 @@ namespace DalroMex
                 // after their elements.
                 if (tField1.IsClass)
                 {
-                    string s = strStringifyObject(oValue);
+                    string s = strStringifyObject(oValue, iLevel);
                     PushString(s, ref strObject);
                     return;
 
@@ -2278,8 +2281,8 @@ namespace DalroMex
 
 
         /// <summary>
-        /// Reads a bracketed length, takes that many characters straight after it, then skips one
-        /// more character. For example, "[3]abc]x" returns "abc" and leaves "x".
+        /// Reads a bracketed length and then a bracketed string of that length, the form le writes
+        /// for each stack frame field. For example, "[3][abc]x" returns "abc" and leaves "x".
         /// </summary>
         static string strPopBracketedLengthAndBracketedString(ref string s)
         {
@@ -2303,13 +2306,7 @@ namespace DalroMex
 
 
 
-            strOut = "";
-                strOut = s.Substring(0, iLen);
-
-
-            int nextchar = iLen+1;
-
-            s = s.Length > nextchar ? s.Substring(nextchar) : "";
+            strOut = strPopBracketedGivenLength(ref s, iLen);
 
 
 
@@ -2781,53 +2778,45 @@ namespace DalroMex
 
 
 
+                    // LogMethod's record: "[guid][pos][name][type][in][out][optional]".
                     string strGuid = strPopSquareBracketed(ref strPara);
                     string strPos = strPopSquareBracketed(ref strPara);
-                    string strNameLen = strPopSquareBracketed(ref strPara);
                     string strName = strPopSquareBracketed(ref strPara);
                     string strType = strPopSquareBracketed(ref strPara);
                     string strDirection = strPopSquareBracketed(ref strPara);
+                    string strIsOut = strPopSquareBracketed(ref strPara);
                     string strOptional = strPopSquareBracketed(ref strPara);
 
                     CTrace.vLog("     ParaGuid: {0}", strGuid);
                     CTrace.vLog("     Para Pos: {0}", strPos);
                     CTrace.vLog("     ParaName: '{0}'", strName);
-                    CTrace.vLog("     Para Out: {0}", strType);
+                    CTrace.vLog("     Para Out: {0}", strIsOut);
 
 
 
                     string t = String.Format("Guid: {0}", strGuid);
                     // The parameter name is the link text, and its type GUID is the tooltip.
-                    strParameter = String.Format("<a href='#' title='{1}'>{2}{0}</a>", WebUtility.HtmlEncode(strName), WebUtility.HtmlEncode(t), strType.ToLower().StartsWith("t") ? " out " : "");
+                    strParameter = String.Format("<a href='#' title='{1}'>{2}{0}</a>", WebUtility.HtmlEncode(strName), WebUtility.HtmlEncode(t), strIsOut.ToLower().StartsWith("t") ? " out " : "");
                 }
                 
                     iParamNo++;
                     CTrace.vLog("(Parameter #{0}  Desc Reduced: '{1}'", iParamNo, strDescription);
 
-                    if (strDescription.StartsWith("[Object]"))
+                    // PushValue writes "[NULL]", "[len][object]" for a class, "[String][len][text]"
+                    // and "[Value][len][text]".
+                    if (strDescription.StartsWith("[NULL]") || char.IsDigit(strDescription[1]))
                     {
 
                         CTrace.vLog("(Parameter is [Object]");
 
-                        if (strDescription.StartsWith("[Object][null][]"))
+                        if (strDescription.StartsWith("[NULL]"))
                         {
-                            strDescription = strDescription.Substring(16);
+                            strDescription = strDescription.Substring(6);
 
                             strOut += string.Format("{0}=NULL,",  strParameter);
                         }
                         else
                         {
-
-                            strDescription = strDescription.Substring(9);
-
-                            string strValueTypeLen = "";
-
-                            int j = strDescription.IndexOf(']');
-                            strValueTypeLen = strDescription.Substring(0, j);
-                            strDescription = strDescription.Substring(j + 1);
-
-                            CTrace.vLog("OjbectType: {0}", strValueTypeLen);
-
 
                             string strValueLen = "";
 
@@ -2881,7 +2870,7 @@ namespace DalroMex
 
 
 
-                    else if (strDescription.StartsWith("[string]"))
+                    else if (strDescription.StartsWith("[String]"))
                     {
                         if (strDescription.StartsWith("strNullToken"))
                         {
@@ -2914,11 +2903,11 @@ namespace DalroMex
 
                     }
 
-                    else if (strDescription.StartsWith("[System.Int32]"))
+                    else if (strDescription.StartsWith("[Value]"))
                     {
 
                         string s = strPopSquareBracketed(ref strDescription);
-                        string s1 = strPopSquareBracketed(ref strDescription);
+                        string s1 = strPopBracketedGivenLength(ref strDescription, strPopSquareBracketed(ref strDescription));
 
                         strOut += String.Format("{0}={1},", strParameter, WebUtility.HtmlEncode(s1));
                     }
@@ -3069,7 +3058,7 @@ private void LogDescription(string strValue)
 
 
 
-                    DataTable dt = dtEmptyTraceUIDs();
+                    DataTable dt = dtTraceUIDs;
                     DataRow o = dt.NewRow();
 
 
