@@ -120,6 +120,12 @@ namespace MiviVan.Tests
         }
 
         [Fact]
+        public void TestClassAnswersTest()
+        {
+            Assert.Equal("Test", new CTest().strTest());
+        }
+
+        [Fact]
         public void CompressRoundTripsRunsLongerThanOneCountByte()
         {
             int[] aRuns = Enumerable.Repeat(6, 300).Concat(Enumerable.Range(0, 200)).Concat(new[] { 1, 1, 2, 3, 3 }).ToArray();

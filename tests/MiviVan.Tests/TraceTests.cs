@@ -107,6 +107,17 @@ namespace MiviVan.Tests
         }
 
         [Fact]
+        public void MemoryDumpGetsItsStreamBesideTheLog()
+        {
+            Exception ex = new InvalidOperationException("dump");
+
+            CTrace.vLogException(ex, null, null, true);
+
+            Assert.True(File.Exists(CTrace.strLogFName + ":ExceptionInstance." + ex.GetHashCode() + ".MiniDump"));
+            Assert.True(File.Exists(CTrace.strLogFName + ":ExceptionInstance." + ex.GetHashCode()));
+        }
+
+        [Fact]
         public void LoggingLevelIsKeptForALaterRun()
         {
             try
