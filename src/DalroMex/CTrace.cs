@@ -812,7 +812,9 @@ namespace DalroMex
         {
           ThreadStart ts = new ThreadStart(vLogToDisk_Background);
           t = new Thread(ts);
-          // Started once. It loops until bShutDownLogging is set.
+          // Started once. It loops until bShutDownLogging is set; as a background thread it does
+          // not keep the process alive.
+          t.IsBackground = true;
           t.Start();
         }
         catch (Exception e)

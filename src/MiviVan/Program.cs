@@ -17,15 +17,16 @@ namespace MiviVan
     /// </summary>
     public static class Program
     {
-        public static void Main(string[] args)
+        public static int Main(string[] args)
         {
             CGlobal.strPathApplication = "MiviVan";
 
             int rc = Run(args);
 
-            // CTrace's flusher thread never ends on its own, so the process is ended here.
+            // CTrace's flusher is a background thread that ends with the process, so what it
+            // still holds is written here.
             CTrace.vLogMasterFlushToDisk();
-            Environment.Exit(rc);
+            return (rc);
         }
 
         public static int Run(string[] args)
@@ -52,7 +53,7 @@ namespace MiviVan
                 return (2);
             }
 
-            Console.WriteLine("Peer connected: " + objTransport.epRemote);
+            Console.WriteLine("Peer connected: " + objTransport._epRemote);
             evtPeerLeft.WaitOne();
             Console.WriteLine("Peer left.");
             return (0);

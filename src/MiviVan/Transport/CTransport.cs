@@ -533,6 +533,8 @@ namespace MiviVan.Transport
                 o.objTcpClient.Client.NoDelay = true;
                 o.bConnectComplete = true;
                 o.sktControl = o.objTcpClient.Client;
+                // Kept before reading starts: a peer that leaves at once closes the socket.
+                o._epRemote = (IPEndPoint)o.sktControl.RemoteEndPoint;
 
                 o.abRecvBuffer = new byte[o.objTcpClient.ReceiveBufferSize];
                 o.objNetworkStream = o.objTcpClient.GetStream();
