@@ -60,6 +60,8 @@ namespace DalroMex
         #region Dispose
         public void Dispose()
         {
+            if (bExclude)
+                return;
             vLog("Exit");
         }
         public static object objLock = new object();

@@ -229,7 +229,7 @@ namespace MiviVan.Tests
                 tm.lv(Guid.Empty, "iVar", 7);
                 tm.vLogInfo("hidden");
             }
-            Assert.DoesNotContain(Directory.GetFiles(Path.GetDirectoryName(strFile), "GARVIRIO*").SelectMany(File.ReadAllLines), l => l.Contains(idExcluded.ToString()) && Regex.IsMatch(l, @"\t(Entry|Arg|Var|Info)\t"));
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetDirectoryName(strFile), "GARVIRIO*").SelectMany(File.ReadAllLines), l => l.Contains(idExcluded.ToString()));
         }
     }
 }
