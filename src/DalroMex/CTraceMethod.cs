@@ -1623,7 +1623,8 @@ namespace DalroMex
         }
         /// <summary>
         /// Appends one tagged value: "[NULL]", "[String][len][text]", "[Value][len][text]" for
-        /// enums and numbers, nested struct fields, collections, or a full object walk for classes.
+        /// enums, numbers and other structs, nested struct fields, collections, or a full object
+        /// walk for classes.
         /// Failures are appended as "[Exception][len][message]".
         /// </summary>
         private static void PushValue(Object oValue, ref string strObject, int iLevel = 0)
@@ -1724,8 +1725,8 @@ namespace DalroMex
 
 
 
-                    // Nested value types are recursed field by field. Other structs fall through
-                    // and add only what later branches match.
+                    // Nested value types are recursed field by field. Other structs (DateTime,
+                    // Guid) are written the way numbers are, below, unless they are collections.
                     if (tField1.IsNested)
                     {
                         FieldInfo[] aFields = tField1.GetFields();
@@ -1746,6 +1747,13 @@ namespace DalroMex
                         strObject += string.Format("[ValueNested][{0}][{1}]", s, sb);
                         return;
 
+                    }
+
+                    if (!(oValue is IEnumerable))
+                    {
+                        string s = vt.ToString();
+                        strObject += string.Format("[Value][{0}][{1}]", s.Length, s);
+                        return;
                     }
 
 

@@ -18,9 +18,9 @@ namespace MiviVan.Tests
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void vTraced(int iCount, string strName, object oNothing, object oThing, string strSession)
+        void vTraced(int iCount, DateTime dt, string strName, object oNothing, object oThing, string strSession)
         {
-            using (CTraceMethod tm = new CTraceMethod(this, new object[] { iCount, strName, oNothing, oThing }, strSession))
+            using (CTraceMethod tm = new CTraceMethod(this, new object[] { iCount, dt, strName, oNothing, oThing }, strSession))
             {
                 tm.li("Working on {0} with {1}", strName, iCount);
                 tm.lf("Could not open {0}", "x.txt");
@@ -48,7 +48,8 @@ namespace MiviVan.Tests
         {
             string strSession = "session-" + Guid.NewGuid().ToString("N");
 
-            vTraced(5, "hello", null, new StringBuilder("sb"), strSession);
+            DateTime dt = new DateTime(2024, 5, 6, 7, 8, 9);
+            vTraced(5, dt, "hello", null, new StringBuilder("sb"), strSession);
 
             DataRow[] aRows = dtRead("Trace2").Select("SessionID = '" + strSession + "'");
             Assert.Equal(new[] { "FunctionEntry", "Information", "Failure", "Variable", "Exception", "FunctionExit" },
@@ -63,6 +64,7 @@ namespace MiviVan.Tests
 
             string strEntry = CTraceMethod.strExpandDescription(details.strParameterNames, (Guid)aRows[0]["DescriptionUID"], (string)aRows[0]["DescriptionValues"]);
             Assert.Contains(">iCount</a>=5,", strEntry);
+            Assert.Contains(">dt</a>=" + dt + ",", strEntry);
             Assert.Contains(">strName</a>=\"hello\",", strEntry);
             Assert.Contains(">oNothing</a>=NULL,", strEntry);
             Assert.Contains(">oThing</a>=[<BUTTON", strEntry);
