@@ -1953,6 +1953,10 @@ namespace DalroMex
 
             Flush();
 
+            // Flushed already: the finalizer's Flush would rewrite the data files again at any
+            // later time, while a reader may hold them open.
+            GC.SuppressFinalize(this);
+
 
         }
         /// <summary>
