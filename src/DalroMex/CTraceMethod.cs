@@ -1726,7 +1726,8 @@ namespace DalroMex
 
 
                     // Nested value types are recursed field by field. Other structs (DateTime,
-                    // Guid) are written the way numbers are, below, unless they are collections.
+                    // Guid) go on to the "[Value]" branch below, as primitives do, unless they
+                    // are collections.
                     if (tField1.IsNested)
                     {
                         FieldInfo[] aFields = tField1.GetFields();
@@ -1749,18 +1750,11 @@ namespace DalroMex
 
                     }
 
-                    if (!(oValue is IEnumerable))
-                    {
-                        string s = vt.ToString();
-                        strObject += string.Format("[Value][{0}][{1}]", s.Length, s);
-                        return;
-                    }
-
 
 
                 }
 
-                if (tField1.IsPrimitive)
+                if (tField1.IsValueType && !(oValue is IEnumerable))
                 {
 
                     string so = oValue.ToString();
