@@ -42,6 +42,7 @@ namespace MiviVan.Tests
                 DataRow r = o.dtInstalledPrograms.Rows.Cast<DataRow>().Single(dr => (string)dr["RegKey"] == strName);
                 Assert.Equal("MiviVan Test", r["DisplayName"]);
                 Assert.Equal("1.2", r["DisplayVersion"]);
+                Assert.Equal((int)CMessage.MessageType.Environment, BitConverter.ToInt32(o.ToStreamBytes(), 4));
             }
         }
     }

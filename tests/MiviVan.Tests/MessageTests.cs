@@ -34,6 +34,7 @@ namespace MiviVan.Tests
             multi.Add(0, 1, 0, abLine.Length, abLine);
             multi.Add(0, 2, 32, abOther.Length, abOther);
             multi.Add(0, 3, 64, abOther.Length, abOther);
+            multi.Add(0, 4, 96, 4, abPixels(9));
 
             CMsgFileSystem.FileSystemMsgData data = new CMsgFileSystem.FileSystemMsgData();
             data.data = new CMsgFileSystem.FileTransferDataBlock { uid = uid, blocknum = 3, offset = 1024, ab = new byte[] { 9, 8, 7 } };
@@ -71,8 +72,8 @@ namespace MiviVan.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, run.ab);
 
             CMsgScreenMultiLineUpdate multiBack = (CMsgScreenMultiLineUpdate)l[2];
-            Assert.Equal(new[] { abLine, abOther, abOther }, multiBack.lUpdates.Select(u => u.ab));
-            Assert.Equal(new[] { 1, 2, 3 }, multiBack.lUpdates.Select(u => u.y));
+            Assert.Equal(new[] { abLine, abOther, abOther, abPixels(9) }, multiBack.lUpdates.Select(u => u.ab));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, multiBack.lUpdates.Select(u => u.y));
 
             Assert.Equal(300, ((CMsgMousePosition)l[3]).Y);
 
@@ -94,16 +95,25 @@ namespace MiviVan.Tests
             Assert.Equal(uid, roles._uid);
             Assert.Equal(CMsgRdpSwitchRoles.RdpRole.GarvirioViewer, roles._role);
             Assert.Equal("roles", roles._str);
+
+            // Each reader leaves its position after the body, for a caller that reads on from there.
+            foreach (CMessage m in aSent)
+            {
+                object[] aArgs = { m.ToByteArray(), 0 };
+                m.GetType().GetMethod("CreateFromByteArray").Invoke(null, aArgs);
+                Assert.Equal(((byte[])aArgs[0]).Length, (int)aArgs[1]);
+            }
         }
 
         [Fact]
         public void GetMessagesDropsANegativeLengthAndATypeTheBinderRefuses()
         {
             byte[] abGood = new CMsgMousePosition(1, 2).ToStreamBytes();
+            byte[] abUnknown = BitConverter.GetBytes(0).Concat(BitConverter.GetBytes(99)).ToArray();
             byte[] abNegative = BitConverter.GetBytes(-1).Concat(BitConverter.GetBytes((int)CMessage.MessageType.MousePosition)).Concat(new byte[8]).ToArray();
             byte[] abRemainder;
 
-            CMessage[] a = CMessage.GetMessages(abGood.Concat(abNegative).ToArray(), out abRemainder);
+            CMessage[] a = CMessage.GetMessages(abGood.Concat(abUnknown).Concat(abNegative).ToArray(), out abRemainder);
             Assert.Single(a);
             Assert.Empty(abRemainder);
 

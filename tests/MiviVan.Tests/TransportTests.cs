@@ -31,7 +31,7 @@ namespace MiviVan.Tests
             int iPort = TestSupport.iFreePort();
             BlockingCollection<CMessage> bcServer = new BlockingCollection<CMessage>();
             BlockingCollection<CMessage> bcClient = new BlockingCollection<CMessage>();
-            Task<CTransport> tServer = Task.Run(() => CTransport.Listen(IPAddress.Loopback, iPort, m => bcServer.Add(m)));
+            Task<CTransport> tServer = Task.Run(() => CTransport.Listen(IPAddress.Loopback, iPort, m => { if (((CMsgMousePosition)m).X < 0) throw new InvalidOperationException(); bcServer.Add(m); }));
             CTransport objClient = TestSupport.objConnect(iPort);
             int iDisconnects = 0;
             ManualResetEvent evtDropped = new ManualResetEvent(false);
@@ -40,6 +40,7 @@ namespace MiviVan.Tests
             objClient.OnDisconnect += (o, strName) => { Interlocked.Increment(ref iDisconnects); evtDropped.Set(); };
             objClient.evtReconnected += (o, strName, dt) => evtReconnected.Set();
 
+            objClient.SendMsg(new CMsgMousePosition(-1, 0));
             objClient.SendMsg(new CMsgMousePosition(1, 0));
             Assert.Equal(1, iX(bcServer));
 

@@ -179,6 +179,7 @@ namespace MiviVan.Messages
                     bformatter.Binder = new CRestrictedBinder(typeof(FileSystemCommand), typeof(fscTransferFile), typeof(FileSystemrOperation), typeof(Guid));
                     this.fsc = (FileSystemCommand)bformatter.Deserialize(ms);
                 }
+                pos += uiLength;
             }
             else if (type == 2)
             {
@@ -203,6 +204,7 @@ namespace MiviVan.Messages
                 block.ab = new byte[uiLength];
 
                 Buffer.BlockCopy(ab, pos, block.ab, 0, uiLength);
+                pos += uiLength;
 
                 data.data = block;
             }

@@ -58,6 +58,7 @@ namespace MiviVan.Messages
 
             byte[] data = new byte[uiLength];
             Buffer.BlockCopy(ab, pos, data, 0, uiLength);
+            pos += uiLength;
 
             using (MemoryStream ms = new MemoryStream(data))
             {

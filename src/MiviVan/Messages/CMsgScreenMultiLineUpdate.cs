@@ -123,8 +123,9 @@ namespace MiviVan.Messages
                 int iDiffPos = -1;
                 int iSamePos = -1;
 
-                int old = BitConverter.ToInt32(ab, pos);
-                int next = BitConverter.ToInt32(ab, pos + 4);
+                // A line of one pixel has no next pixel, and an empty line none at all.
+                int old = ab.Length >= 4 ? BitConverter.ToInt32(ab, pos) : 0;
+                int next = ab.Length >= 8 ? BitConverter.ToInt32(ab, pos + 4) : old;
 
                 byte bSame = 0, bDiff = 0;
 

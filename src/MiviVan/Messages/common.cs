@@ -41,8 +41,8 @@ namespace MiviVan.Messages
         public byte[] ab = null;
 
         /// <summary>
-        /// Dispatches on ThisMessageType to the subclass serializer. A type with no case here, such
-        /// as Environment, yields null.
+        /// Dispatches on ThisMessageType to the subclass serializer. A type with no case here yields
+        /// null.
         /// </summary>
         public byte[] ToByteArray()
         {
@@ -50,6 +50,8 @@ namespace MiviVan.Messages
             {
                 case MessageType.ScreenBlockUpdate:
                     return (((CMsgScreenBlockUpdate)this).ToByteArray());
+                case MessageType.Environment:
+                    return (((CMsgEnvironment)this).ToByteArray());
                 case MessageType.ScreenLineRunUpdate:
                     return (((CMsgScreenLineRunUpdate)this).ToByteArray());
                 case MessageType.ScreenMultiLineUpdate:
@@ -177,10 +179,10 @@ namespace MiviVan.Messages
                         case MessageType.RdpSwitchRoles:
                             obj = CMsgRdpSwitchRoles.CreateFromByteArray(ab, ref iObjPos);
                             break;
-                        // An unknown type is skipped by its length. obj keeps the previous
-                        // message, which gets added a second time.
+                        // An unknown type is skipped by its length and adds nothing.
                         default:
                             CTrace.vLog("Internal Error. Unhandled Msg Type");
+                            obj = null;
                             break;
                     }
 
@@ -285,6 +287,7 @@ namespace MiviVan.Messages
                 throw (new FormatException("Invalid string length."));
             byte[] abStr = new byte[iLen];
             Buffer.BlockCopy(ab, pos, abStr, 0, abStr.Length);
+            pos = pos + iLen;
             UnicodeEncoding ue = new UnicodeEncoding();
             _str = ue.GetString(abStr);
         }
@@ -348,6 +351,7 @@ namespace MiviVan.Messages
                 throw (new FormatException("Invalid string length."));
             byte[] abStr = new byte[iLen];
             Buffer.BlockCopy(ab, pos, abStr, 0, abStr.Length);
+            pos = pos + iLen;
             UnicodeEncoding ue = new UnicodeEncoding();
             _str = ue.GetString(abStr);
         }
@@ -368,13 +372,9 @@ namespace MiviVan.Messages
         public string strTaskList = null;
         public System.Data.DataTable dtInstalledPrograms = null;
 
-        /// <summary>
-        /// The type is set to ScreenBlockUpdate, not Environment. GetMessages would read this frame
-        /// as a screen block.
-        /// </summary>
         private CMsgEnvironment()
         {
-            ThisMessageType = MessageType.ScreenBlockUpdate;
+            ThisMessageType = MessageType.Environment;
         }
 
         public static CMsgEnvironment CreateEnvironmentMessage()

@@ -595,9 +595,17 @@ namespace MiviVan.Transport
 
                 if (OnRecvMsg != null)
                 {
+                    // A handler that fails on one message is logged, and reading goes on.
                     foreach(CMessage m in arrMessages)
                     {
-                        OnRecvMsg(m);
+                        try
+                        {
+                            OnRecvMsg(m);
+                        }
+                        catch (Exception e)
+                        {
+                            CTrace.vLogException(e);
+                        }
                     }
                 }
 
