@@ -218,9 +218,9 @@ namespace DalroMex
 
     private static void vGlobalException(Exception exGlobal)
     {
-      // Only buffers the line. It reaches disk on the next flush, which can be too late if the
-      // process is ending.
+      // Flushed at once: the process may be ending.
       vLog("Main::vGlobalException() " + exGlobal);
+      vLogMasterFlushToDisk();
     }
 
     /// <summary>

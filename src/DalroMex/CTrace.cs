@@ -279,19 +279,19 @@ namespace DalroMex
         if ( objException is SqlException )
         {
           SqlException sqlEx = (SqlException)objException;
-          vLog(0, "", "", "SQLException Line Number: " + sqlEx.LineNumber);
+          vLog(0, eType.Exception, "", "", "SQLException Line Number: " + sqlEx.LineNumber);
 
           // Extended windows last known error is a bit pointless because the message as usually the same.
           uint rc = (uint)sqlEx.ErrorCode;
           if ( rc != 0x80131904 ) // .Net Framework Data Provides for SQL Server produce 0000002 - A Network error was encountered while reading data from the stream.
           {
-            vLog(0, "", "", "SQLException ErrorNumber: " + rc.ToString("X") + " " + strWin32Error((int)rc));
+            vLog(0, eType.Exception, "", "", "SQLException ErrorNumber: " + rc.ToString("X") + " " + strWin32Error((int)rc));
           }
 
           int iErrorCount = 1;
           foreach ( SqlError sqlError in sqlEx.Errors )
           {
-            vLog(0, "", "", "SQLException Error: " + iErrorCount + " Line Number: " + sqlError.LineNumber);
+            vLog(0, eType.Exception, "", "", "SQLException Error: " + iErrorCount + " Line Number: " + sqlError.LineNumber);
             iErrorCount++;
           }
 
@@ -734,7 +734,7 @@ namespace DalroMex
           // Opens the file per call and appends one tab-separated line: time, app, process id,
           // function, managed thread id, text. Every exception is swallowed because no lower
           // fallback exists.
-          strPid = Process.GetCurrentProcess().Id.ToString();
+          strPid = currentProcess.Id.ToString();
         }
 
         using ( StreamWriter sw = File.AppendText(strFilePathLastRestortLog) )
@@ -777,6 +777,8 @@ namespace DalroMex
                           of the trace framework requires.
     \*------------------------------------------------------------------------------------*/
 
+    // Synchronized, so two threads logging their first entries start one flusher between them.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static int hrInit()
     {
       int rc = 0;
@@ -1023,9 +1025,10 @@ namespace DalroMex
         {
           // The file is opened and closed per flush rather than held open, so the log can be read
           // while the process runs.
-          StreamWriter sw = File.AppendText(strLogFName);
-          sw.Write(strLogEntries);
-          sw.Close();
+          using ( StreamWriter sw = File.AppendText(strLogFName) )
+          {
+            sw.Write(strLogEntries);
+          }
         }
         catch (Exception e)
         {
@@ -1142,9 +1145,9 @@ namespace DalroMex
         // Reason for private instance member is to mitigate two threads
         // flooding the log with log environment information.
         int i = System.Threading.Interlocked.Increment(ref iInstanceLogEnvironment);
+        // The finally below undoes the increment, also for this early return.
         if ( i > 1 )
         {
-          System.Threading.Interlocked.Decrement(ref iInstanceLogEnvironment);
           return;
         }
 
@@ -1214,8 +1217,8 @@ namespace DalroMex
         vLog("()               LogonServer: " + Environment.GetEnvironmentVariable("LOGONSERVER"));
         vLog("()               System Path: " + Environment.GetEnvironmentVariable("windir"));
         vLog("()       User 'TMP' Variable: " + Environment.GetEnvironmentVariable("TMP", EnvironmentVariableTarget.User));
-        vLog("()      'Program Files' Path: " + Environment.GetEnvironmentVariable(Environment.SpecialFolder.ProgramFiles.ToString()));
-        vLog("()   'Application Data' Path: " + Environment.GetEnvironmentVariable(Environment.SpecialFolder.ApplicationData.ToString()));
+        vLog("()      'Program Files' Path: " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+        vLog("()   'Application Data' Path: " + Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
         vLog("()   Machine 'TEMP' Variable: " + Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine));
         vLog("()    Machine 'TMP' Variable: " + Environment.GetEnvironmentVariable("TMP", EnvironmentVariableTarget.Machine));
         vLog("()      User 'TEMP' Variable: " + Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.User));
@@ -1398,6 +1401,11 @@ namespace DalroMex
 
     public static void vUploadLog()
     {
+      // The warning below flushes in real-time mode, and a flush that finds no file uploads
+      // again: that call on the same thread returns here.
+      if ( Monitor.IsEntered(objLockLogUpload) )
+        return;
+
       lock(objLockLogUpload)
       {
         try

@@ -1,5 +1,6 @@
 using DalroMex;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -34,6 +35,7 @@ namespace DalroMex
         private int _iThreadId = 0;
         private int _iInstanceHashCode = 0;
         private int _iWinStationId = 0;
+        private int _iHashCodeStackFrame = 0;
         public enum eLogFolder
         {
             MyDocuments,
@@ -55,13 +57,16 @@ namespace DalroMex
             StackTrace objStackTrace = new StackTrace();
             vInit(objStackTrace, null, id, aStrArgName, arg, strAssemblyName, strModuleName, strMethodName);
         }
-        private static Dictionary<int, CTraceMethod2> dctStack = new Dictionary<int, CTraceMethod2>();
+        // Shared by the threads that trace; an entry goes when its method's Dispose runs.
+        private static ConcurrentDictionary<int, CTraceMethod2> dctStack = new ConcurrentDictionary<int, CTraceMethod2>();
         #endregion
         #region Dispose
         public void Dispose()
         {
             if (bExclude)
                 return;
+            CTraceMethod2 o;
+            dctStack.TryRemove(_iHashCodeStackFrame, out o);
             vLog("Exit");
         }
         public static object objLock = new object();
@@ -110,9 +115,8 @@ namespace DalroMex
         private static HashSet<Guid> hsExcludeMethodExceptions = new HashSet<Guid>();
         public static void FilterAddMethodExclusion(Guid id, bool bExcludeExceptions = false)
         {
-            if (hsExcludeMethod.Contains(id))
-                return;
-            hsExcludeMethod.Add(id);
+            if (!hsExcludeMethod.Contains(id))
+                hsExcludeMethod.Add(id);
             if (bExcludeExceptions)
             {
                 if (hsExcludeMethodExceptions.Contains(id))
@@ -160,15 +164,17 @@ namespace DalroMex
                     bExclude = true;
                     return;
                 }
-                if (strAssemblyName == null || strModuleName == null || strMethodName == null)
+                // Runs also when every name is passed: the ids and the declaring type come from here,
+                // and only the names that were not passed are filled in.
                 {
                     StackFrame thisStackFrame = objStackTrace.GetFrame(1);
                     int iHashCodeStackFrame = thisStackFrame.GetHashCode();
-                    dctStack.Add(iHashCodeStackFrame, this);
+                    _iHashCodeStackFrame = iHashCodeStackFrame;
+                    dctStack.TryAdd(iHashCodeStackFrame, this);
                     int iHashCodeParentStack = objStackTrace.GetHashCode();
-                    if (dctStack.ContainsKey(iHashCodeParentStack))
+                    CTraceMethod2 oParent;
+                    if (dctStack.TryGetValue(iHashCodeParentStack, out oParent))
                     {
-                        CTraceMethod2 oParent = dctStack[iHashCodeParentStack];
                         _iProcessId = oParent._iProcessId;
                         _iWinStationId = oParent._iWinStationId;
                         _iThreadId = oParent._iThreadId;
@@ -261,10 +267,11 @@ namespace DalroMex
                     TextWriter consoleWriter = Console.Out;
                     XmlWriterSettings settings = new XmlWriterSettings();
                     settings.OmitXmlDeclaration = true;
-                    using (XmlWriter xmlWriter = XmlWriter.Create(consoleWriter, settings))
+                    using (XmlWriter xmlWriter = XmlWriter.Create(textWriter, settings))
                     {
                         XmlSerializer xmlSerializer = new XmlSerializer(toSerialize.GetType());
-                        xmlSerializer.Serialize(textWriter, toSerialize, ns);
+                        xmlSerializer.Serialize(xmlWriter, toSerialize, ns);
+                        xmlWriter.Flush();
                         return textWriter.ToString();
                     }
                 }
@@ -272,7 +279,7 @@ namespace DalroMex
             catch (Exception ex)
             {
                 vLastResortLogging("CTraceMethod::SerializeObject() Exception: " + ex.Message);
-                return toSerialize.ToString();
+                return Convert.ToString(toSerialize);
             }
         }
         #endregion
@@ -300,7 +307,7 @@ namespace DalroMex
                 string strProcessId = null;
                 using (Process proc = Process.GetCurrentProcess())
                 {
-                    strProcessId = Process.GetCurrentProcess().Id.ToString();
+                    strProcessId = proc.Id.ToString();
                 }
                 using (StreamWriter w = File.AppendText(strFilePath))
                 {
@@ -330,18 +337,18 @@ namespace DalroMex
                         || rule.IdentityReference == new SecurityIdentifier(WellKnownSidType.WorldSid, null))
                     {
                         bAccessRuleEveryoneFound = true;
-                        if (rule.FileSystemRights != FileSystemRights.FullControl
+                        if (rule.FileSystemRights != FileSystemRights.Write
                             || rule.InheritanceFlags != InheritanceFlags.None)
-                            CTrace.vLog("CTraceMethod2::SetupFolderEveryonePermission() Warning: EVERYONE permission is not set to FULL CONTROL.");
+                            CTrace.vLog("CTraceMethod2::SetupFolderEveryonePermission() Warning: EVERYONE permission is not set to WRITE.");
                     }
                 }
                 if (!bAccessRuleEveryoneFound)
                 {
                     CTrace.vLog(5, "CTraceMethod2::SetupFolderEveryonePermission()  About to set WRITE permission for EVERYONE.");
-                    FileSystemAccessRule accessRule2 = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule accessRule2 = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Write, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow);
                     ds.AddAccessRule(accessRule2);
                     info.SetAccessControl(ds);
-                    CTrace.vLog(5, "CTraceMethod2::SetupFolderEveryonePermission() Set FULLCONTROL permission for EVERYONE - done.");
+                    CTrace.vLog(5, "CTraceMethod2::SetupFolderEveryonePermission() Set WRITE permission for EVERYONE - done.");
 
                 }
             }
@@ -365,18 +372,18 @@ namespace DalroMex
                         || rule.IdentityReference == new SecurityIdentifier(WellKnownSidType.WorldSid, null))
                     {
                         bAccessRuleEveryoneFound = true;
-                        if (rule.FileSystemRights != FileSystemRights.FullControl
+                        if (rule.FileSystemRights != FileSystemRights.AppendData
                             || rule.InheritanceFlags != InheritanceFlags.None)
-                            CTrace.vLog("CTraceMethod2::SetupEveryonePermission() Warning: EVERYONE permission is not set to FULL CONTROL.");
+                            CTrace.vLog("CTraceMethod2::SetupEveryonePermission() Warning: EVERYONE permission is not set to APPEND.");
                     }
                 }
                 if (!bAccessRuleEveryoneFound)
                 {
-                    CTrace.vLog(5, "CTraceMethod2::SetupEveryonePermission()  About to set WRITE permission for EVERYONE.");
-                    FileSystemAccessRule accessRule2 = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow);
+                    CTrace.vLog(5, "CTraceMethod2::SetupEveryonePermission()  About to set APPEND permission for EVERYONE.");
+                    FileSystemAccessRule accessRule2 = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.AppendData, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow);
                     ds.AddAccessRule(accessRule2);
                     info.SetAccessControl(ds);
-                    CTrace.vLog(5, "CTraceMethod2::SetupEveryonePermission() Set FULLCONTROL permission for EVERYONE - done.");
+                    CTrace.vLog(5, "CTraceMethod2::SetupEveryonePermission() Set APPEND permission for EVERYONE - done.");
                 }
             }
             catch (Exception ex)

@@ -48,6 +48,7 @@ namespace MiviVan.Tests
             Application.OnThreadException(new InvalidOperationException("unhandled " + strTag));
 
             string strLog = CTrace.strLogFName;
+            Assert.Contains("Main::vGlobalException() System.InvalidOperationException: unhandled " + strTag, File.ReadAllText(strLog));
             try
             {
                 vRun("link add mvx0 type veth peer name mvx1");
@@ -70,7 +71,6 @@ namespace MiviVan.Tests
             Assert.Contains("Is Offline: False", s);
             Assert.Contains("Logon Type  . . . . . : System Account", s);
             Assert.Contains("vLogMachineJoinDetails()  Failed to get Domain Join Info.", s);
-            Assert.Contains("Main::vGlobalException() System.InvalidOperationException: unhandled " + strTag, s);
             Assert.Contains("Adapter: mvx0 Status: Down Address: 127.0.0.77 DHCP: False", s);
         }
 

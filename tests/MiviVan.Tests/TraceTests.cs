@@ -172,9 +172,14 @@ namespace MiviVan.Tests
             });
             tServer.Start();
 
-            CTrace.vLog("line to upload");
-            CTrace.vLogMasterFlushToDisk();
+            // Real-time logging to a new file, with the folder set, warns of the missing file.
+            CGlobal.strPathApplication = "MiviVan.Tests.Upload" + Guid.NewGuid().ToString("N");
             CTrace.strUrlLogFolder = "http://127.0.0.1:" + iPort + "/logs";
+            CTrace._iLoggingLevel = 5;
+            CTrace.bRealTimeLogging = true;
+            CTrace.vLog("line to upload");
+            CTrace.bRealTimeLogging = false;
+            CTrace._iLoggingLevel = 0;
             CTrace.iLogUploadPollPeriod = 60000;
             Thread tAgent = new Thread(CTrace.vLogUploadAgent);
             try
@@ -202,7 +207,7 @@ namespace MiviVan.Tests
         {
             Guid id = Guid.NewGuid();
             string strFile;
-            using (CTraceMethod2 tm = new CTraceMethod2(this, id, new[] { "iCount", "strName" }, new object[] { 5, "five" }))
+            using (CTraceMethod2 tm = new CTraceMethod2(this, id, new[] { "iCount", "strNull", "strName" }, new object[] { 5, null, "five" }))
             {
                 tm.lv(Guid.Empty, "iVar", 7);
                 tm.vLogInfo("some info");
@@ -211,16 +216,22 @@ namespace MiviVan.Tests
             }
 
             string[] aDesc = File.ReadAllLines(strFile).Select(l => Regex.Match(l, id + @"\t.*?\t-?\d+\t(.*)$").Groups[1].Value).Where(l => l != "" && !l.StartsWith("Log Type")).ToArray();
-            Assert.Equal(7, aDesc.Length);
+            Assert.Equal(8, aDesc.Length);
             Assert.Matches(@"^Entry\t\d+\t", aDesc[0]);
             Assert.StartsWith("Arg\t1\tiCount\t", aDesc[1]);
-            Assert.StartsWith("Arg\t2\tstrName\t", aDesc[2]);
-            Assert.Equal("Var\t" + Guid.Empty + "\tiVar\t7", aDesc[3]);
-            Assert.Equal("Info\tsome info", aDesc[4]);
-            Assert.Matches(@"^Exception\t-?\d+\tInvalidOperationException\tbad$", aDesc[5]);
-            Assert.Equal("Exit", aDesc[6]);
+            Assert.Equal("Arg\t2\tstrNull\t0\t", aDesc[2]);
+            Assert.StartsWith("Arg\t3\tstrName\t", aDesc[3]);
+            Assert.Equal("Var\t" + Guid.Empty + "\tiVar\t7", aDesc[4]);
+            Assert.Equal("Info\tsome info", aDesc[5]);
+            Assert.Matches(@"^Exception\t-?\d+\tInvalidOperationException\tbad$", aDesc[6]);
+            Assert.Equal("Exit", aDesc[7]);
             Assert.Contains("<int>5</int>", File.ReadAllText(strFile));
             Assert.Contains("<string>five</string>", File.ReadAllText(strFile));
+
+            // A method that passes its names logs to the same file, with its thread and type.
+            using (CTraceMethod2 tm = new CTraceMethod2(this, id, new string[0], new object[0], "Asm", "Mod", "Named"))
+                Assert.Equal(strFile, tm.strFilePath);
+            Assert.Contains(Thread.CurrentThread.ManagedThreadId + "\t" + GetHashCode() + "\t" + id + "\tMiviVan.Tests.TraceTests\tNamed\t", File.ReadAllText(strFile));
 
             Guid idExcluded = Guid.NewGuid();
             CTraceMethod2.FilterAddMethodExclusion(idExcluded);
