@@ -133,6 +133,7 @@ namespace DalroMex
         {
             if (strApplication == "TEAC")
             {
+                bIncludeAll = false;
                 bIncludeWarnings = true;
                 bIncludeFailures = true;
 

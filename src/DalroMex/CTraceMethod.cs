@@ -270,8 +270,8 @@ namespace DalroMex
 
             }
 
-            // Flushing runs after the lock is released. Flush takes objLock only briefly for each
-            // session, so the data files are written while other threads can keep queueing.
+            // Flushing runs after the lock is released. Flush takes objLock again while it fills
+            // and writes the tables.
             try
             {
                 if (bRealTimeLogging)
@@ -446,6 +446,9 @@ namespace DalroMex
 
             CTrace.vLog("Number of sessions: " + aKeys.Length);
 
+            // The tables are filled and written under objLock, which the calls that add rows to
+            // them also take, so no table changes while it is written.
+            lock (objLock)
             try
             {
                 foreach (string s in aKeys)
@@ -482,8 +485,12 @@ namespace DalroMex
                         DataRow dr = dt.NewRow();
 
 
-                        dr["Id"] = Int64.Parse(((DateTime.Now.Year - 1900) + DateTime.Now.Month).ToString()
+                        Int64 iId = Int64.Parse(((DateTime.Now.Year - 1900) + DateTime.Now.Month).ToString()
                                                 + DateTime.Now.ToString("ddHHmmssffff"));
+                        // Entries flushed within one ten-thousandth of a second take the next free Id.
+                        while (dt.Rows.Find(iId) != null)
+                            iId++;
+                        dr["Id"] = iId;
 
 
                         dr["dt"] = o.dt;
@@ -1413,7 +1420,7 @@ namespace DalroMex
                         try
                         {
 
-                            Type tField = f.GetType();
+                            Type tField = f.FieldType;
 
                             PushType(tField, ref f1);
 
@@ -1485,7 +1492,7 @@ namespace DalroMex
 
                     try
                     {
-                        Type tProperty = pProperty.GetType();
+                        Type tProperty = pProperty.PropertyType;
 
 
 
@@ -1982,7 +1989,7 @@ namespace DalroMex
         {
             try
             {
-                string strDescriptionTemplate = " Name: [{0}]{1} Value: Type: [{2}]{3} Guid: [4] [{5}]'{6}'";
+                string strDescriptionTemplate = " Name: [{0}]{1} Value: Type: [{2}]{3} Guid: [{4}] [{5}]'{6}'";
 
 
                 string objValue;
@@ -2024,24 +2031,30 @@ namespace DalroMex
 
                 // Templates are interned. The first use of a template creates a UID row, and later
                 // uses reuse its GUID, so rows store only the GUID and the values.
-                if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                // The template caches are shared by every thread, so they are read and filled
+                // under objLock.
+                Guid guidDescription;
+                lock (objLock)
                 {
-                    CTrace.vLog("New cached version of Description UIDs");
-                    dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                    {
+                        CTrace.vLog("New cached version of Description UIDs");
+                        dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    }
+
+
+                    Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
+
+                    if (!dUidValues.ContainsKey(strDescriptionTemplate))
+                    {
+                        CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
+
+                        LogDescription(strDescriptionTemplate);
+
+                    }
+
+                    guidDescription = dUidValues[strDescriptionTemplate];
                 }
-
-
-                Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
-
-                if (!dUidValues.ContainsKey(strDescriptionTemplate))
-                {
-                    CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
-
-                    LogDescription(strDescriptionTemplate);
-
-                }
-
-                Guid guidDescription = dUidValues[strDescriptionTemplate];
 
 
 
@@ -2086,24 +2099,30 @@ namespace DalroMex
         {
             try
             {
-                if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                // The template caches are shared by every thread, so they are read and filled
+                // under objLock.
+                Guid guidDescription;
+                lock (objLock)
                 {
-                    CTrace.vLog("New cached version of Description UIDs");
-                    dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                    {
+                        CTrace.vLog("New cached version of Description UIDs");
+                        dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    }
+
+
+                    Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
+
+                    if (!dUidValues.ContainsKey(strDescriptionTemplate))
+                    {
+                        CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
+
+                        LogDescription(strDescriptionTemplate);
+
+                    }
+
+                    guidDescription = dUidValues[strDescriptionTemplate];
                 }
-
-
-                Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
-
-                if (!dUidValues.ContainsKey(strDescriptionTemplate))
-                {
-                    CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
-
-                    LogDescription(strDescriptionTemplate);
-
-                }
-
-                Guid guidDescription = dUidValues[strDescriptionTemplate];
 
 
 
@@ -2131,24 +2150,30 @@ namespace DalroMex
         {
             try
             {
-                if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                // The template caches are shared by every thread, so they are read and filled
+                // under objLock.
+                Guid guidDescription;
+                lock (objLock)
                 {
-                    CTrace.vLog("New cached version of Description UIDs");
-                    dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                    {
+                        CTrace.vLog("New cached version of Description UIDs");
+                        dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                    }
+
+
+                    Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
+
+                    if (!dUidValues.ContainsKey(strDescriptionTemplate))
+                    {
+                        CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
+
+                        LogDescription(strDescriptionTemplate);
+
+                    }
+
+                    guidDescription = dUidValues[strDescriptionTemplate];
                 }
-
-
-                Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
-
-                if (!dUidValues.ContainsKey(strDescriptionTemplate))
-                {
-                    CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
-
-                    LogDescription(strDescriptionTemplate);
-
-                }
-
-                Guid guidDescription = dUidValues[strDescriptionTemplate];
 
 
 
@@ -2546,23 +2571,26 @@ namespace DalroMex
 
 
             #region Log Exception
-            if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+            lock (objLock)
             {
-                CTrace.vLog("New cached version of Description UIDs");
-                dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                if (!dctUIDTypeValueToGuid.ContainsKey(eTraceUidType.Descripiton))
+                {
+                    CTrace.vLog("New cached version of Description UIDs");
+                    dctUIDTypeValueToGuid.Add(eTraceUidType.Descripiton, new Dictionary<string, Guid>());
+                }
+
+
+                Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
+
+                if (!dUidValues.ContainsKey(strDescriptionTemplate))
+                {
+                    CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
+
+                    LogDescription(strDescriptionTemplate);
+
+                }
+                descriptionGuid = dUidValues[strDescriptionTemplate];
             }
-
-
-            Dictionary<string, Guid> dUidValues = dctUIDTypeValueToGuid[eTraceUidType.Descripiton];
-
-            if (!dUidValues.ContainsKey(strDescriptionTemplate))
-            {
-                CTrace.vLog("Log new description template: '{0}'", strDescriptionTemplate);
-
-                LogDescription(strDescriptionTemplate);
-
-            }
-            descriptionGuid = dUidValues[strDescriptionTemplate];
 
 
 
@@ -2848,14 +2876,14 @@ namespace DalroMex
                             s0 = s0.Replace("Prop: [", "<BR>Prop: [");
 
                             int pos0 = s0.IndexOf(" TypeGuid: ");
-                            if (pos0 > 0) s0.Insert(pos0, "<BR>");
+                            if (pos0 > 0) s0 = s0.Insert(pos0, "<BR>");
 
                             int pos1 = s0.IndexOf(" Namespace: ");
-                            if (pos1 > 0) s0.Insert(pos1, "<BR>");
+                            if (pos1 > 0) s0 = s0.Insert(pos1, "<BR>");
 
 
                             int pos2 = s0.IndexOf(" Prop: [");
-                            if (pos2 > 0) s0.Insert(pos2, "<BR>");
+                            if (pos2 > 0) s0 = s0.Insert(pos2, "<BR>");
 
 
                             // Each object value gets its own id so that its toggle button opens

@@ -12,9 +12,11 @@ namespace DalroMex
             {
                 if (aStreamNames != null)
                     return;
-                aStreamNames = new Dictionary<TraceStream, string>();
-                aStreamNames.Add(TraceStream.ExceptionInstance, @"ExceptionInstance.{0}");
-                aStreamNames.Add(TraceStream.ExceptionInstanceMiniDump, @"ExceptionInstance.{0}.MiniDump");
+                // Filled before it is shared, so another thread never sees it half made.
+                Dictionary<TraceStream, string> d = new Dictionary<TraceStream, string>();
+                d.Add(TraceStream.ExceptionInstance, @"ExceptionInstance.{0}");
+                d.Add(TraceStream.ExceptionInstanceMiniDump, @"ExceptionInstance.{0}.MiniDump");
+                aStreamNames = d;
             }
             catch (Exception ex)
             {

@@ -99,6 +99,7 @@ namespace MiviVan.Tests
                 CTrace.vLog(0, CTrace.eType.Failure, "ModX", "F", "plainfailure " + strTag);
                 CTrace.vLogException(new InvalidOperationException("exception " + strTag));
 
+                CTraceFilter.bIncludeAll = true;
                 CTraceFilter.hrSetDefaultCaptureFilter("TEAC");
                 CTrace.vLogMaster(CTrace.eType.Information, "EA-Status", "vLogStatus", "status " + strTag);
                 CTrace.vLogMaster(CTrace.eType.Information, "EA-Status", "vOther", "other " + strTag);

@@ -72,13 +72,26 @@ namespace MiviVan.Tests
 
             Assert.Equal("Working on hello with 5", CTraceMethod.strExpandDescription(null, (Guid)aRows[1]["DescriptionUID"], (string)aRows[1]["DescriptionValues"]));
             Assert.Equal("Could not open x.txt", CTraceMethod.strExpandDescription(null, (Guid)aRows[2]["DescriptionUID"], (string)aRows[2]["DescriptionValues"]));
-            Assert.EndsWith("Name: [4]iVar Value: Type: [12]System.Int32 Guid: [4] [2]'42'", CTraceMethod.strExpandDescription(null, (Guid)aRows[3]["DescriptionUID"], (string)aRows[3]["DescriptionValues"]));
+            Assert.EndsWith("Name: [4]iVar Value: Type: [12]System.Int32 Guid: [" + typeof(int).GUID + "] [2]'42'", CTraceMethod.strExpandDescription(null, (Guid)aRows[3]["DescriptionUID"], (string)aRows[3]["DescriptionValues"]));
 
             string strException = CTraceMethod.strExpandException(null, (Guid)aRows[4]["DescriptionUID"], (string)aRows[4]["DescriptionValues"]);
             Assert.Contains("Type: System.InvalidOperationException<br>", strException);
             Assert.Contains("Message: 'thrown in " + strSession + "'", strException);
             Assert.Contains("TraceMethodTests.cs</a>", strException);
             Assert.Contains("vTraced(", strException);
+
+            // With CTrace's lines sent to a callback, rows are flushed within one ten-thousandth of
+            // a second, and each keeps its own Id.
+            CTrace._vLog = (s, a) => { };
+            try
+            {
+                vTraced(1, dt, "quick", null, null, strSession + "-quick");
+            }
+            finally
+            {
+                CTrace._vLog = null;
+            }
+            Assert.Equal(6, dtRead("Trace2").Select("SessionID = '" + strSession + "-quick'").Length);
         }
     }
 }
