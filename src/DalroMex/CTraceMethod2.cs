@@ -264,7 +264,6 @@ namespace DalroMex
                 ns.Add("", "");
                 using (StringWriter textWriter = new StringWriter())
                 {
-                    TextWriter consoleWriter = Console.Out;
                     XmlWriterSettings settings = new XmlWriterSettings();
                     settings.OmitXmlDeclaration = true;
                     using (XmlWriter xmlWriter = XmlWriter.Create(textWriter, settings))
